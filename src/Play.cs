@@ -120,7 +120,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
             // Only the master's own player properties carry the settings, since the lobby calls
             // SetPlayerCustomProperties on the master alone.
             if (PhotonNetwork.LocalPlayer.CustomProperties["time"] != null){
-                // The lobby stores time as an int (240 or 300), so the unboxing cast must be to
+                // The lobby stores time as an int (180, 240 or 300), so the unboxing cast must be to
                 // int and not to float.
                 _myTimer = (int)PhotonNetwork.LocalPlayer.CustomProperties["time"];
                 Debug.Log("mytimer " + _myTimer.ToString());
@@ -198,7 +198,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         }
         // After game over, Return still submits the text so the word is shown to both players, but
         // no rules are applied.
-        if(_gameOver)
+        else if(_gameOver)
         {
             _currentWord = inputField.text;
             TapYourSubmitFunction();
@@ -447,12 +447,15 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     }
 
     void EndGameYourFault(string reason){
+        _runMyTimer = _runOppTimer = false;
         SendGameOverEvent(reason);
         gameOverPanel.SetActive(true);
         gameOverReason.text = "You " + reason;
     }
 
     void EndGameOppFault(string reason){
+        _runMyTimer = _runOppTimer = false;
+        _gameOver = true;
         gameOverPanel.SetActive(true);
         gameOverReason.text = "Opponent " + reason;
     }
@@ -549,12 +552,12 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
             _words.Add(_currentWord);
             }
         }
-        else{
+        else if(!_gameOver){
             // Hands the turn back so the player can type again when invalid words don't end the
             // match.
             _isMyTurn = true;
             Debug.Log("word not found");
-            if(_gameOverOnNotWord){
+            if(_gameOverOnNotWord && !repeatedYourWord){
                 EndGameYourFault("used a word not found in dictionary");
                 _gameOver = true;
             }

@@ -71,6 +71,15 @@ public class Rooms : MonoBehaviourPunCallbacks, IOnEventCallback
 
         inputField.ActivateInputField();
 
+        PhotonNetwork.AutomaticallySyncScene = true;
+        PhotonNetwork.NickName = "Player" + UnityEngine.Random.Range(1000, 10000);
+        PhotonNetwork.ConnectUsingSettings();
+    }
+
+    public override void OnConnectedToMaster()
+    {
+        // Also brings a player back to the room list after LeaveRoom.
+        PhotonNetwork.JoinLobby();
     }
 
     void Update(){
@@ -270,10 +279,9 @@ public class Rooms : MonoBehaviourPunCallbacks, IOnEventCallback
 
     public void SlidTime(){
         if(PhotonNetwork.IsMasterClient){
-            // Position 0 stores no "time" value, so Play keeps its 180-second default unless an
-            // earlier choice in this lobby already set one.
             if(time.value == 0){
                 threeFive.text = "3";
+                _settings["time"] = 180;
             }
             else if(time.value == 1){
                 threeFive.text = "4";
