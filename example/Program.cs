@@ -107,7 +107,7 @@ public class Host
             case "repeat" when arg == "on" || arg == "off":
                 Click(world, rooms?.repeatWord.transform.GetChild(0).gameObject, () => rooms.repeatWord.isOn = arg == "on");
                 break;
-            default: _out.AppendLine("unknown command: " + verb + " " + arg + "\n" + Help); break;
+            default: _out.AppendLine(("unknown command: " + verb + " " + arg).Trim() + "\n" + Help); break;
         }
     }
 
