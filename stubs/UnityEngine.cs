@@ -43,7 +43,7 @@ namespace UnityEngine
                 if (!c.started) { c.started = true; c.Call("Start"); }
                 if (c.enabled) c.Call("Update");
             }
-            foreach (var co in Coroutines.ToList()) co.Step();
+            foreach (var co in Coroutines.ToList()) if (!co.Step()) Coroutines.Remove(co);
             KeysUp.Clear();
             if (PendingScene >= 0) SceneManagement.SceneManager.Load(this);
         }
@@ -201,8 +201,8 @@ namespace UnityEngine
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine { owner = this, routine = routine };
-            gameObject.world.Coroutines.Add(c);
-            c.Step();
+            var world = gameObject.world;
+            if (c.Step()) world.Coroutines.Add(c);
             return c;
         }
     }
@@ -214,15 +214,17 @@ namespace UnityEngine
         double _resumeAt;
         int _frame = -1;
 
-        /// <summary>Runs to the next yield once per frame when its wait is over; ends with its object.</summary>
-        internal void Step()
+        /// <summary>Runs to the next yield once per frame when its wait is over; false once it has ended,
+        /// by itself or with its object.</summary>
+        internal bool Step()
         {
             var world = owner.gameObject.world;
-            if (world == null || !owner.gameObject.activeInHierarchy) { World.Current.Coroutines.Remove(this); return; }
-            if (_frame == world.FrameCount || Time.timeAsDouble < _resumeAt) return;
+            if (world == null || !owner.gameObject.activeInHierarchy) return false;
+            if (_frame == world.FrameCount || Time.timeAsDouble < _resumeAt) return true;
             _frame = world.FrameCount;
-            if (!routine.MoveNext()) { world.Coroutines.Remove(this); return; }
+            if (!routine.MoveNext()) return false;
             _resumeAt = routine.Current is WaitForSeconds w ? Time.timeAsDouble + w.seconds : 0;
+            return true;
         }
     }
 
