@@ -28,7 +28,8 @@ public class Host
         for (string line; (line = Console.ReadLine()) != null;) Console.Write(host.Do(line));
     }
 
-    public Host()
+    /// <summary>One copy of the game for each letter of COPIES.</summary>
+    public Host(string copies = "AB")
     {
         PhotonNetwork.Reset();
         // The prefabs belong to no copy, so they never run.
@@ -39,7 +40,7 @@ public class Host
         _wordRow.AddComponent<Text>();
         SceneManager.Scenes[0] = BuildLobby;
         SceneManager.Scenes[1] = BuildMatch;
-        foreach (var name in new[] { "A", "B" })
+        foreach (var name in copies.Select(c => c.ToString()))
         {
             World.Current = _copies[name] = new World();
             SceneManager.LoadScene(0);

@@ -181,6 +181,11 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     }
 
     void SetStartTimeNotMaster(){
+        // On a slow connection the master's start time may not be here yet: look again a second later.
+        if(PhotonNetwork.CurrentRoom.CustomProperties["StartTime"] == null){
+            StartCoroutine(WaitForThen(1, SetStartTimeNotMaster));
+            return;
+        }
         startTime = double.Parse(PhotonNetwork.CurrentRoom.CustomProperties["StartTime"].ToString());
         startTimer = true;
     }
@@ -271,10 +276,13 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
                         _alphabetCollection = _alphabetCollection.Replace(item, string.Empty);
                     }
                 }
-           string randTaboo = _alphabetCollection[UnityEngine.Random.Range(0, _alphabetCollection.Length)].ToString();
-                // Only the master picks the letter; it is sent to All, including the master, so
-                // both clients apply it through the same AddTaboo path.
-                SendAddTabooLetterEvent(randTaboo);
+                // Once no letter is left to draw, the interval restarts with no new letter.
+                if(_alphabetCollection != ""){
+                    string randTaboo = _alphabetCollection[UnityEngine.Random.Range(0, _alphabetCollection.Length)].ToString();
+                    // Only the master picks the letter; it is sent to All, including the master, so
+                    // both clients apply it through the same AddTaboo path.
+                    SendAddTabooLetterEvent(randTaboo);
+                }
             }
             // Both clients restart the interval locally, so each keeps its own 15-second cycle
             // from the same shared clock.
@@ -437,7 +445,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
 
     public override void OnDisable()
     {
-        base.OnEnable();
+        base.OnDisable();
         PhotonNetwork.RemoveCallbackTarget(this);
     }
 

@@ -130,7 +130,7 @@ public class Rooms : MonoBehaviourPunCallbacks, IOnEventCallback
 
     public override void OnDisable()
     {
-        base.OnEnable();
+        base.OnDisable();
         PhotonNetwork.RemoveCallbackTarget(this);
     }
 
@@ -204,23 +204,22 @@ public class Rooms : MonoBehaviourPunCallbacks, IOnEventCallback
     public override void OnRoomListUpdate(List<RoomInfo> roomList)
     {
         Debug.Log("update room list "+ roomList.Count.ToString());
-        // Clears every row, including ones the index lookup below would otherwise remove.
-        foreach (Transform trans in content)
-        {
-            Destroy(trans.gameObject);
-        }
-
+        // The update holds only the rooms that changed, so the other rows stay.
         foreach (var info in roomList)
         {
+            int index = _listings.FindIndex(x => x.RoomInfo.Name == info.Name);
             if (info.RemovedFromList)
             {
                 Debug.Log("rooms removed? ");
-                int index = _listings.FindIndex(x => x.RoomInfo.Name == info.Name);
                 if (index != -1)
                 {
                     Destroy(_listings[index].gameObject);
                     _listings.RemoveAt(index);
                 }
+            }
+            else if (index != -1)
+            {
+                _listings[index].SetRoomInfo(info);
             }
             else
             {

@@ -78,8 +78,8 @@ namespace Photon.Realtime
         internal int MasterActor, NextActor = 1;
         bool _isOpen = true, _isVisible = true;
 
-        public bool IsOpen { get => _isOpen; set { _isOpen = value; Photon.Pun.PhotonNetwork.UpdateLobbies(); } }
-        public bool IsVisible { get => _isVisible; set { _isVisible = value; Photon.Pun.PhotonNetwork.UpdateLobbies(); } }
+        public bool IsOpen { get => _isOpen; set { _isOpen = value; Photon.Pun.PhotonNetwork.UpdateLobbies(this); } }
+        public bool IsVisible { get => _isVisible; set { _isVisible = value; Photon.Pun.PhotonNetwork.UpdateLobbies(this); } }
 
         public void SetCustomProperties(Hashtable properties)
         {
@@ -181,20 +181,23 @@ namespace Photon.Pun
             return true;
         }
 
-        /// <summary>Every listed room (open, visible, not empty), and once more, flagged, one that stopped being listed.</summary>
-        static void SendRoomList(Client to)
+        /// <summary>On joining the lobby every listed room (open, visible, not empty), later only the room that
+        /// changed; and once more, flagged, one that stopped being listed.</summary>
+        static void SendRoomList(Client to, Room changed = null)
         {
-            var listed = _rooms.Values.Where(r => r.IsOpen && r.IsVisible && r.Players.Count > 0)
+            var listed = _rooms.Values.Where(r => (changed ?? r) == r && r.IsOpen && r.IsVisible && r.Players.Count > 0)
                 .Select(r => new RoomInfo { Name = r.Name, MaxPlayers = r.MaxPlayers }).ToList();
-            var gone = to.Listed.Except(listed.Select(r => r.Name)).Select(n => new RoomInfo { Name = n, RemovedFromList = true });
+            var gone = to.Listed.Where(n => (changed?.Name ?? n) == n).Except(listed.Select(r => r.Name))
+                .Select(n => new RoomInfo { Name = n, RemovedFromList = true }).ToList();
+            to.Listed.ExceptWith(gone.Select(r => r.Name));
+            to.Listed.UnionWith(listed.Select(r => r.Name));
             var update = listed.Concat(gone).ToList();
-            to.Listed = listed.Select(r => r.Name).ToHashSet();
             Send<MonoBehaviourPunCallbacks>(to, t => t.OnRoomListUpdate(update));
         }
 
-        internal static void UpdateLobbies()
+        internal static void UpdateLobbies(Room changed)
         {
-            foreach (var c in _clients.Values.Where(c => c.InLobby)) SendRoomList(c);
+            foreach (var c in _clients.Values.Where(c => c.InLobby)) SendRoomList(c, changed);
         }
 
         public static bool JoinOrCreateRoom(string roomName, RoomOptions roomOptions, TypedLobby typedLobby)
@@ -221,7 +224,7 @@ namespace Photon.Pun
             me.Room = room;
             me.InLobby = false;
             Send<MonoBehaviourPunCallbacks>(me, t => t.OnJoinedRoom());
-            UpdateLobbies();
+            UpdateLobbies(room);
             return true;
         }
 
@@ -238,7 +241,7 @@ namespace Photon.Pun
             foreach (var c in InRoom(room)) Send<MonoBehaviourPunCallbacks>(c, t => t.OnPlayerLeftRoom(player));
             Send<MonoBehaviourPunCallbacks>(me, t => t.OnLeftRoom());
             Send<MonoBehaviourPunCallbacks>(me, t => t.OnConnectedToMaster());
-            UpdateLobbies();
+            UpdateLobbies(room);
             return true;
         }
 

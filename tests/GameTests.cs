@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using Photon.Pun;
 using Xunit;
 
 // Both copies share the engine's and the server's state in this process.
@@ -8,7 +9,7 @@ using Xunit;
 
 public class GameTests
 {
-    readonly Host _host = new Host();
+    Host _host = new Host();
 
     string[] Do(params string[] commands) => commands.SelectMany(c => _host.Do(c).Split('\n', StringSplitOptions.RemoveEmptyEntries)).ToArray();
 
@@ -43,6 +44,16 @@ public class GameTests
     }
 
     [Fact]
+    public void ARoomThatChangesLeavesTheOtherRowsListed()
+    {
+        _host = new Host("ABC");
+        Do("A type r1", "A create", "C type r2", "C create");
+        Assert.Equal(new[] { "B Room: 2, r1", "B Room: 2, r2" }, Show().Where(l => l.StartsWith("B Room: ")));
+        Do("C leave");
+        Assert.Equal(new[] { "B Room: 2, r1" }, Show().Where(l => l.StartsWith("B Room: ")));
+    }
+
+    [Fact]
     public void JoinListsBothPlayersOnBothScreens()
     {
         Room();
@@ -58,7 +69,7 @@ public class GameTests
         var a = Players("A");
         Do("B leave");
         Assert.Equal(a.Take(1), Players("A"));
-        Assert.Contains("B Room: 2, r1", Show());
+        Assert.Single(Show(), "B Room: 2, r1");
         Assert.Empty(Players("B"));
     }
 
@@ -85,6 +96,15 @@ public class GameTests
         Do("wait 1.1");
         Assert.Contains("A MyClock: 05:00.000", Show());
         Assert.Contains("B OpponentClock: 05:00.000", Show());
+
+        // The master's start time reaches the other copy more than a second late.
+        var properties = PhotonNetwork.CurrentRoom.CustomProperties;
+        var startTime = properties["StartTime"];
+        properties.Remove("StartTime");
+        Do("wait 1");
+        properties["StartTime"] = startTime;
+        Do("wait 4");
+        Assert.DoesNotContain("B Countdown: 03.000", Show());
     }
 
     [Fact]
