@@ -185,9 +185,9 @@ namespace Photon.Pun
         /// changed; and once more, flagged, one that stopped being listed.</summary>
         static void SendRoomList(Client to, Room changed = null)
         {
-            var listed = _rooms.Values.Where(r => (changed ?? r) == r && r.IsOpen && r.IsVisible && r.Players.Count > 0)
+            var listed = _rooms.Values.Where(r => (changed == null || r == changed) && r.IsOpen && r.IsVisible && r.Players.Count > 0)
                 .Select(r => new RoomInfo { Name = r.Name, MaxPlayers = r.MaxPlayers }).ToList();
-            var gone = to.Listed.Where(n => (changed?.Name ?? n) == n).Except(listed.Select(r => r.Name))
+            var gone = to.Listed.Where(n => changed == null || n == changed.Name).Except(listed.Select(r => r.Name))
                 .Select(n => new RoomInfo { Name = n, RemovedFromList = true }).ToList();
             to.Listed.ExceptWith(gone.Select(r => r.Name));
             to.Listed.UnionWith(listed.Select(r => r.Name));
