@@ -111,7 +111,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         string[] data = filedata.text.Split(new char[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
         // Throws if any line has no tab or if a key appears twice, because the second field is
         // indexed and ToDictionary rejects duplicate keys.
-        dictionary = data.Select(item => item.Split("\t"[0])).ToDictionary(s => s[0], s => s[1]);
+        dictionary = data.Select(item => item.Split('\t')).ToDictionary(s => s[0], s => s[1]);
     }
 
     void Start()
@@ -343,10 +343,9 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     }
     private void SendGameOverEvent(string reason)
     {
-        object content =  reason;
         RaiseEventOptions raiseEventOptions = new RaiseEventOptions();
         raiseEventOptions.Receivers = ReceiverGroup.Others;
-        PhotonNetwork.RaiseEvent(GameOverEvent, content, raiseEventOptions,SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(GameOverEvent, reason, raiseEventOptions,SendOptions.SendReliable);
     }
     private void SendUpdateSettingsEvent()
     {
@@ -357,19 +356,17 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     }
     private void SendAddTabooLetterEvent(string character)
     {
-        object content =  character;
         RaiseEventOptions raiseEventOptions = new RaiseEventOptions();
         // Receivers is All so the sender also handles its own letter in OnEvent.
         raiseEventOptions.Receivers = ReceiverGroup.All;
-        PhotonNetwork.RaiseEvent(AddTabooLetterEvent, content, raiseEventOptions,SendOptions.SendReliable);
+        PhotonNetwork.RaiseEvent(AddTabooLetterEvent, character, raiseEventOptions,SendOptions.SendReliable);
     }
 
     public void OnEvent(EventData photonEvent){
         byte eventCode = photonEvent.Code;
 
         if(eventCode == AddTabooLetterEvent){
-        object data = photonEvent.CustomData;
-        string newTaboo = (string) data;
+        string newTaboo = (string) photonEvent.CustomData;
 
         AddTaboo(newTaboo);
         }
@@ -403,7 +400,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         int seconds = (int) _oppTimer;
         int minutes =  seconds/ 60;
         seconds %= 60;
-        float milliseconds = (float)_oppTimer * 1000;
+        float milliseconds = _oppTimer * 1000;
         milliseconds %= 1000;
         oppTimerText.text = string.Format(("{0:00}:{1:00}.{2:000}"),minutes, seconds, milliseconds);
 
@@ -430,8 +427,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         }
 
         if(eventCode == GameOverEvent){
-        object data = photonEvent.CustomData;
-        string reason = (string) data;
+        string reason = (string) photonEvent.CustomData;
 
         EndGameOppFault(reason);
         }
@@ -474,8 +470,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     /// The dictionary's value is ignored; only whether the key exists matters.
     /// </summary>
     bool WordCheck(){
-        var exists = dictionary.TryGetValue(_currentWord.ToLower(), out var item);
-        return exists;
+        return dictionary.TryGetValue(_currentWord.ToLower(), out _);
     }
 
     void AddTaboo(string randTaboo){
