@@ -492,7 +492,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
     IEnumerator FadeLetter(Text letter){
         Color initialColor = letter.color;
         // Opaque white; the red taboo letter blends toward it over _fadeDuration seconds.
-        Color targetColor = new Color(new Vector4(1,1,1,1));
+        Color targetColor = Color.white;
         
         float elapsedTime = 0;
 

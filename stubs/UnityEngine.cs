@@ -278,13 +278,10 @@ namespace UnityEngine
         public static void Log(object message, Object context) => Log(message);
     }
 
-    public record struct Vector4(float x, float y, float z, float w);
-
     public record struct Color(float r, float g, float b, float a)
     {
         public static Color red => new Color(1, 0, 0, 1);
         public static Color white => new Color(1, 1, 1, 1);
-        public Color(Vector4 v) : this(v.x, v.y, v.z, v.w) { }
 
         public static Color Lerp(Color a, Color b, float t)
         {
