@@ -265,7 +265,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         }
         else{
             if(PhotonNetwork.IsMasterClient){
-                int count = _alphabetCollection.Count(c => Contains(c));
+                int count = _alphabetCollection.Count(c => IsVowel(c));
                 // When only one vowel is left it is removed from the pool, so the last vowel never
                 // becomes taboo.
                 if(count == 1)
@@ -464,7 +464,7 @@ public class Play : MonoBehaviourPunCallbacks, IOnEventCallback
         gameOverReason.text = "Opponent " + reason;
     }
 
-    bool Contains(char c) => _vowels.Contains(c);
+    bool IsVowel(char c) => _vowels.Contains(c);
 
     /// <summary>
     /// The dictionary's value is ignored; only whether the key exists matters.
